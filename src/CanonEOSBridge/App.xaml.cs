@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CanonEOSBridge
+{
+    public partial class App : Application
+    {
+    }
+}
