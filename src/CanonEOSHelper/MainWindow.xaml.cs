@@ -311,8 +311,8 @@ namespace CanonEOSHelper
                         StopCamera();
 
                         // Exit ends the process at once, so no response is sent for a successful
-                        // stop.
-                        Application.Current.Shutdown();
+                        // stop. Shutdown must run on the UI thread.
+                        this.Dispatcher.Invoke(() => Application.Current.Shutdown());
                         Environment.Exit(0);
                     }
                     catch (Exception e)
@@ -331,9 +331,9 @@ namespace CanonEOSHelper
                         Thread.Sleep(100);
                         if (i > 10)
                         {
-                            // On timeout the flag is left set, so the next live view frame still
-                            // fills the buffer.
-                            isImageReady = true;
+                            // On timeout the request's own flag is cleared; the capture flag is
+                            // left alone.
+                            isPreviewRequested = false;
                             break;
                         }
                     }
