@@ -97,7 +97,7 @@ namespace CanonEOSHelper
         async void InitializeAppServiceConnection()
         {
             Log("InitializeAppServiceConnection");
-            // A failed open is swallowed; the helper then stays idle with no connection.
+            // A failed open shuts the hidden helper down; in debug mode its window stays open.
             try
             {
                 connection = new AppServiceConnection
@@ -117,6 +117,7 @@ namespace CanonEOSHelper
             }
             catch (Exception)
             {
+                if (!isDebugMode) this.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
             }
         }
 
@@ -546,6 +547,8 @@ namespace CanonEOSHelper
         /// </summary>
         void InitCamera()
         {
+            // A session opened by an earlier init is closed before it is replaced.
+            if (sdk != null && sdk.CameraSessionOpen) StopCamera();
             sdk = new EDSDK.NET.SDKHandler();
             List<EDSDK.NET.Camera> cameraList = sdk.GetCameraList();
             // Only the first camera found is used; the event handlers are attached before the
