@@ -117,7 +117,7 @@ namespace CanonEOSHelper
             }
             catch (Exception)
             {
-                if (!isDebugMode) this.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
+                if (!isDebugMode) _ = this.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
             }
         }
 
