@@ -117,7 +117,13 @@ namespace CanonEOSHelper
             }
             catch (Exception)
             {
-                if (!isDebugMode) _ = this.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
+                if (!isDebugMode)
+                {
+                    _ = this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                    {
+                        Application.Current.Shutdown();
+                    }));
+                }
             }
         }
 
@@ -332,8 +338,7 @@ namespace CanonEOSHelper
                         Thread.Sleep(100);
                         if (i > 10)
                         {
-                            // On timeout the request's own flag is cleared; the capture flag is
-                            // left alone.
+                            // On timeout the flag is cleared, so later frames are not copied.
                             isPreviewRequested = false;
                             break;
                         }
@@ -548,7 +553,10 @@ namespace CanonEOSHelper
         void InitCamera()
         {
             // A session opened by an earlier init is closed before it is replaced.
-            if (sdk != null && sdk.CameraSessionOpen) StopCamera();
+            if (sdk != null && sdk.CameraSessionOpen)
+            {
+                StopCamera();
+            }
             sdk = new EDSDK.NET.SDKHandler();
             List<EDSDK.NET.Camera> cameraList = sdk.GetCameraList();
             // Only the first camera found is used; the event handlers are attached before the
