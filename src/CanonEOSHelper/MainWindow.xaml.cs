@@ -1,17 +1,10 @@
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
-using System.Runtime.InteropServices.WindowsRuntime;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.AppService;
@@ -387,7 +380,7 @@ namespace CanonEOSHelper
                         // the limit of 300 gives about 30 s.
                         while (!isImageReady)
                         {
-                            System.Threading.Thread.Sleep(100);
+                            Thread.Sleep(100);
                             iter++;
 
                             if (iter > 300)
@@ -474,7 +467,7 @@ namespace CanonEOSHelper
                 l_Values.Add(v, s);
             }
             mApertureValues = l_Values;
-            return l_Values; ;
+            return l_Values;
         }
 
         /// <summary>
