@@ -200,10 +200,10 @@ namespace CanonEOSHelper
             {
                 case "GetAllPropertyDescriptions":
 
-                    response.Add("IsoValues", (string)JsonConvert.SerializeObject(GetISOValues()));
-                    response.Add("ApertureValues", (string)JsonConvert.SerializeObject(GetApertureValues()));
-                    response.Add("ExposureValues", (string)JsonConvert.SerializeObject(GetExposureValues()));
-                    response.Add("WhiteBalanceValues", (string)JsonConvert.SerializeObject(GetWhiteBalanceValues()));
+                    response.Add("IsoValues", JsonConvert.SerializeObject(GetISOValues()));
+                    response.Add("ApertureValues", JsonConvert.SerializeObject(GetApertureValues()));
+                    response.Add("ExposureValues", JsonConvert.SerializeObject(GetExposureValues()));
+                    response.Add("WhiteBalanceValues", JsonConvert.SerializeObject(GetWhiteBalanceValues()));
                     break;
                 case "WhiteBalance":
 
@@ -562,9 +562,8 @@ namespace CanonEOSHelper
                 sdk.LiveViewUpdated += Sdk_LiveViewUpdated;
                 sdk.JobStatusChanged += Sdk_JobStatusChanged;
                 sdk.DataDownloadedEvent += Sdk_DataDownloadedEvent;
-                var uCamera = cameraList.First();
 
-                sdk.OpenSession(uCamera);
+                sdk.OpenSession(cameraList.First());
                 Log("Camera initialized.");
             }
             else
@@ -654,17 +653,15 @@ namespace CanonEOSHelper
 
             try
             {
-                
-                Stream pStream = img;
-                pStream.Position = 0;
-                byte[] bArray = new byte[(int)pStream.Length];
+                img.Position = 0;
+                byte[] bArray = new byte[(int)img.Length];
 
-                int iStreamLength = 0;
+                int bytesRead = 0;
                 // Read may return fewer bytes than asked, so keep reading until the buffer is
                 // full.
-                while (iStreamLength < pStream.Length)
+                while (bytesRead < img.Length)
                 {
-                    iStreamLength += pStream.Read(bArray, iStreamLength, Convert.ToInt32(pStream.Length) - iStreamLength);
+                    bytesRead += img.Read(bArray, bytesRead, Convert.ToInt32(img.Length) - bytesRead);
 
                 }
 
