@@ -391,7 +391,7 @@ namespace CanonEOSHelper
                             }
 
                             // Any nonzero SDK error ends the wait and goes out as the Error entry.
-                            if (sdk.Error != 0)
+                            if (sdk.Error != EDSDKLib.EDSDK.EDS_ERR_OK)
                             {
                                 Log("SDK Error: 0x" + sdk.Error.ToString("X"));
                                 isImageReady = true;
@@ -525,13 +525,13 @@ namespace CanonEOSHelper
         Dictionary<int, string> GetWhiteBalanceValues()
         {
             Dictionary<int, string> l_Values = new Dictionary<int, string>();
-            EDSDKLib.EDSDK.EdsPropertyDesc proc;
-            EDSDKLib.EDSDK.EdsGetPropertyDesc(sdk.MainCamera.Ref, PropID_WB, out proc);
+            EDSDKLib.EDSDK.EdsPropertyDesc propertyDesc;
+            EDSDKLib.EDSDK.EdsGetPropertyDesc(sdk.MainCamera.Ref, PropID_WB, out propertyDesc);
 
             // PropDesc is a fixed-size array; only the first NumElements entries are valid.
-            var fixedProcArray = proc.PropDesc.Take(proc.NumElements).ToList();
+            var validValues = propertyDesc.PropDesc.Take(propertyDesc.NumElements).ToList();
 
-            foreach (int v in fixedProcArray)
+            foreach (int v in validValues)
             {
                 string s = GetWBNameForValue(v);
                 l_Values.Add(v, s);
@@ -617,7 +617,7 @@ namespace CanonEOSHelper
                 // Transfer requests from the camera start the download into ImageSaveDirectory.
                 sdk.DownloadImage(inRef);
             }
-            return 0;
+            return EDSDKLib.EDSDK.EDS_ERR_OK;
         }
 
         /// <summary>
@@ -627,7 +627,7 @@ namespace CanonEOSHelper
         uint Sdk_SDKCameraAddedEvent(IntPtr inContext)
         {
             Log("Added Event.");
-            return 0;
+            return EDSDKLib.EDSDK.EDS_ERR_OK;
         }
 
         /// <summary>
